@@ -87,7 +87,7 @@ namespace LFS_Layout_Streamer
                 return;
             }
 
-            Driver new_driver = new Driver(npl.UCID, npl.PLID, npl.Tyres, npl.Fuel, npl.H_TRes, npl.H_Mass, npl.Plate, npl.CName, npl.PName);
+            Driver new_driver = new Driver(npl.UCID, npl.PLID, npl.Tyres, npl.Fuel, npl.H_TRes, npl.H_Mass, npl.Plate, npl.CName, npl.PName, false);
 
             // A driver is recorded only when its connection is already known; an unknown UCID is
             // dropped here.
@@ -205,7 +205,7 @@ namespace LFS_Layout_Streamer
                     // teleport.
                     if (Driver.GetPLID(axm.UCID) != 0)
                     {
-                        Insim.Teleport(axm.UCID, obj.X, obj.Y, obj.Zbyte, obj.Heading, ignoreChecks: true);
+                        Insim.Teleport(axm.UCID, obj.X, obj.Y, obj.Zbyte, obj.Heading);
                     }
                 }
             }

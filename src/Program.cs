@@ -34,13 +34,14 @@ namespace LFS_Layout_Streamer
             string layoutStatic = config.GetValue("Layout", "static", "static.lyt");
             string layoutDynamic = config.GetValue("Layout", "dynamic", "dynamic.lyt");
 
-            Logger.Initialize("logs", (Logger.LogLevel)logLevel);
+            Logger.Initialize(logDir, (Logger.LogLevel)logLevel);
             Logger.AddLogFile(logDir + "/" + Name + "_" + currentTime + ".log");
             Logger.LogInfo("------------ Starting " + Name + " " + Version + " ------------");
 
-            Insim.Initialize();
-
+            // Bound first, so the host's first answer (its version) finds its handler.
             Insim.DoBinds();
+
+            Insim.Initialize();
 
             streamer = new LYTStreamer(layoutStatic, layoutDynamic);
 
