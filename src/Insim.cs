@@ -203,15 +203,17 @@ namespace LFS_Layout_Streamer
         }
         static private void ClearLayout()
         {
-            Send(new IS_AXM { PMOAction = ActionFlags.PMO_CLEAR_ALL, PMOFlags = 0 });
+            // Waits before sending, so a fast answer from the host finds WAIT_FOR_RESPONSE.
             state++;
+            Send(new IS_AXM { PMOAction = ActionFlags.PMO_CLEAR_ALL, PMOFlags = 0 });
         }
         /// <summary>
-        /// Does not advance state itself.
+        /// Runs once, after the host has confirmed the clear, and ends initialization.
         /// </summary>
         static private void SpawnStaticLayout()
         {
             Program.streamer.SpawnStaticLayout();
+            state++;
         }
         static private void WaitForResponse() { }
         /// <summary>
@@ -288,8 +290,8 @@ namespace LFS_Layout_Streamer
                 GetResults,
                 GetTrack,
                 ClearLayout,
-                SpawnStaticLayout,
-                WaitForResponse //last
+                WaitForResponse,
+                SpawnStaticLayout //last
             };
 
             DateTime now = DateTime.Now;
