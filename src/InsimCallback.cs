@@ -69,11 +69,11 @@ namespace LFS_Layout_Streamer
         {
             Logger.LogInfo($"{toc.NewUCID} is taking over {toc.OldUCID} (player: {toc.PLID} {Driver.GetUName(toc.PLID)}");
 
-            // Only the connection's UCID is rewritten; the driver keeps its PLID, so lookups by
-            // PLID still find it after the swap.
-            if (Connection.Get(toc.OldUCID, out Connection client))
+            // The car passes to the new connection; both connections keep their own UCID, and the
+            // driver keeps its PLID, so lookups by PLID still find it after the swap.
+            if (Driver.Get(toc.PLID, out Driver driver))
             {
-                client.UCID = toc.NewUCID;
+                driver.UCID = toc.NewUCID;
             }
         }
 
