@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
@@ -78,8 +79,8 @@ namespace Tests
         public List<(string Action, HashSet<(int, int)> Objects)> Edits()
         {
             return HostLines.Where(line => line.StartsWith("< AXM")).Select(line => (
-                System.Text.RegularExpressions.Regex.Match(line, "PMOAction=(\\w+)").Groups[1].Value,
-                System.Text.RegularExpressions.Regex.Matches(line, "X=(-?\\d+) Y=(-?\\d+)")
+                Regex.Match(line, "PMOAction=(\\w+)").Groups[1].Value,
+                Regex.Matches(line, "X=(-?\\d+) Y=(-?\\d+)")
                     .Select(m => (int.Parse(m.Groups[1].Value), int.Parse(m.Groups[2].Value))).ToHashSet()
             )).ToList();
         }
