@@ -19,7 +19,9 @@ namespace Tests
 
             using (Session session = Session.Start(script, 4))
             {
-                session.WaitFor(() => session.Log.Contains("Received message from") && session.HostLines.Contains("script done"));
+                session.WaitFor(() => session.Log.Contains("Received message from"));
+                // What the program sent before has reached the host's printout by then.
+                System.Threading.Thread.Sleep(1000);
                 string log = session.Log;
 
                 Assert.Single(session.HostLines, line => line.StartsWith("< MTC UCID=1 Text=\"^7Welcome One^7!\""));
@@ -47,7 +49,7 @@ namespace Tests
 
             using (Session session = Session.Start(script, 4))
             {
-                session.WaitFor(() => session.Log.Contains("Removing connection: One^8 (one^8)") && session.HostLines.Contains("script done"));
+                session.WaitFor(() => session.Log.Contains("Removing connection: One^8 (one^8)") && session.HostLines.Any(line => line.StartsWith("< JRR")));
 
                 string jrr = session.HostLines.Single(line => line.StartsWith("< JRR"));
                 Assert.Equal("< JRR PLID=5 UCID=2 JRRAction=JRR_RESET StartPos={X=320 Y=640 Zbyte=8 Flags=128 Index=0 Heading=64} ReqI=0", jrr);

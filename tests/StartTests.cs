@@ -10,12 +10,12 @@ namespace Tests
         {
             using (Session session = Session.Start(""))
             {
-                session.WaitFor(() => session.Log.Contains("LFS Version: 0.7F"));
+                session.WaitFor(() => session.HostLines.Contains("< TINY SubT=Ncn ReqI=255"));
 
                 string isi = session.HostLines.Single(line => line.StartsWith("< ISI"));
                 Assert.Contains("Flags=ISF_MSO_COLS, ISF_MCI, ISF_CON, ISF_OBH, ISF_AXM_LOAD, ISF_AXM_EDIT InSimVer=10", isi);
                 Assert.Contains("Admin=\"secret\" IName=\"LFS Layout Stre\"", isi);
-                session.WaitFor(() => session.HostLines.Contains("< TINY SubT=Ncn ReqI=255"));
+                session.WaitFor(() => session.Log.Contains("LFS Version: 0.7F"));
             }
         }
 
