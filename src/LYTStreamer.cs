@@ -70,18 +70,19 @@ namespace LFS_Layout_Streamer
 
             // Both files share one format: a 6 byte "LFSLYT" signature, two version bytes, a count
             // and two more bytes, then 8 byte records read until end of stream.
-            var reader = new BinaryReader(File.Open(layoutStatic, FileMode.Open));
+            var reader = new BinaryReader(File.OpenRead(layoutStatic));
             var signatureCheck = Encoding.ASCII.GetBytes("LFSLYT");
             byte[] signature = reader.ReadBytes(6);
             if (!signatureCheck.SequenceEqual(signature))
             {
                 Logger.LogError(layoutStatic + " not LYT file");
+                reader.Close();
                 return false;
             }
-            // A failed check returns false with the file still open and the lists part filled; the
+            // A failed check closes the file and returns false with the lists part filled; the
             // constructor ignores the result.
-            if (reader.ReadByte() > 0) return false; //R
-            if (reader.ReadByte() > 252) return false; //H
+            if (reader.ReadByte() > 0) { reader.Close(); return false; } //R
+            if (reader.ReadByte() > 252) { reader.Close(); return false; } //H
             reader.ReadUInt16();
             reader.ReadBytes(2);
             while (reader.BaseStream.Position < reader.BaseStream.Length)
@@ -100,15 +101,16 @@ namespace LFS_Layout_Streamer
             }
             reader.Close();
 
-            reader = new BinaryReader(File.Open(layoutDynamic, FileMode.Open));
+            reader = new BinaryReader(File.OpenRead(layoutDynamic));
             signature = reader.ReadBytes(6);
             if (!signatureCheck.SequenceEqual(signature))
             {
                 Logger.LogError(layoutDynamic + " not LYT file");
+                reader.Close();
                 return false;
             }
-            if (reader.ReadByte() > 0) return false; //R
-            if (reader.ReadByte() > 252) return false; //H
+            if (reader.ReadByte() > 0) { reader.Close(); return false; } //R
+            if (reader.ReadByte() > 252) { reader.Close(); return false; } //H
             reader.ReadUInt16();
             reader.ReadBytes(2);
             while (reader.BaseStream.Position < reader.BaseStream.Length)
@@ -145,6 +147,7 @@ namespace LFS_Layout_Streamer
             {
                 spawnDistance = spawnDistanceMin;
             }
+            lastReduction = DateTime.Now;
             Logger.LogDebug($"Spawn distance reduced to {spawnDistance}");
         }
         private void IncreaseSpawnDistance()
@@ -227,11 +230,11 @@ namespace LFS_Layout_Streamer
                 }
             }
             // Runs after any growth so a radius grown one step too far is shrunk back; it stops at
-            // the minimum even if the limit is still exceeded.
+            // the minimum, with the lists for the minimum, even if the limit is still exceeded.
             while (!CalculateStream(objects, cars, toDelete, toSpawn))
             {
-                DecreaseSpawnDistance();
                 if (spawnDistance == spawnDistanceMin) break;
+                DecreaseSpawnDistance();
             }
 
             // Deletes go first so freed slots are counted before new objects are added.

@@ -146,7 +146,7 @@ namespace LFS_Layout_Streamer
             {
                 x = pole.X,
                 y = pole.Y,
-                z = (byte)(pole.Zbyte - 8),
+                z = (byte)Math.Max(pole.Zbyte - 8, 0),
                 heading = pole.Heading
             };
             hazardPositions.Add(pos);

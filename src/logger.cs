@@ -85,9 +85,8 @@ namespace LFS_Layout_Streamer
             }
             catch (IOException e)
             {
-                // Logging the error writes to the same files again, so a file that keeps failing
-                // can recurse.
-                LogError("Error writing to file " + filePath + ": " + e.Message);
+                // Told on the console alone: logging it to the same failing file would recurse.
+                Console.WriteLine("Error writing to file " + filePath + ": " + e.Message);
             }
         }
 

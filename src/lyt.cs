@@ -27,7 +27,7 @@ namespace LFS_Layout_Streamer
             objectsOriginal.Clear();
             objectsSpawned.Clear();
 
-            using (BinaryReader lytReader = new BinaryReader(File.Open(fileName, FileMode.Open)))
+            using (BinaryReader lytReader = new BinaryReader(File.OpenRead(fileName)))
             {
                 var lytHeader = Encoding.ASCII.GetBytes("LFSLYT");
                 var lytHeaderRead = lytReader.ReadBytes(6);
@@ -91,9 +91,8 @@ namespace LFS_Layout_Streamer
                 Int16 y = obj.Y;
                 obj.X = (Int16)Math.Round(x * Math.Cos(headingAngle) - y * Math.Sin(headingAngle));
                 obj.Y = (Int16)Math.Round(x * Math.Sin(headingAngle) + y * Math.Cos(headingAngle));
-                // Subtracting 127 shifts the object headings by about the same turn applied to
-                // positions.
-                obj.Heading += (byte)(angle - 127);
+                // Subtracting 128 turns the object headings by the same turn applied to positions.
+                obj.Heading += (byte)(angle - 128);
                 Logger.LogDebug($"[{x:F2}, {y:F2}] => [{obj.X:F2}, {obj.Y:F2}]");
             }
         }

@@ -23,7 +23,7 @@ namespace Tests
         private Process host;
         private readonly List<string> hostLines = new List<string>();
 
-        public static Session Start(string script, int logLevel = 3, (short X, short Y)[] staticLayout = null, (short X, short Y)[] dynamicLayout = null)
+        public static Session Start(string script, int logLevel = 3, (short X, short Y)[] staticLayout = null, (short X, short Y)[] dynamicLayout = null, string logDir = LogDir)
         {
             Session session = new Session();
             session.WriteLayout("static.lyt", staticLayout ?? new (short, short)[] { (0, 160) });
@@ -31,7 +31,7 @@ namespace Tests
             File.WriteAllText(Path.Combine(session.Dir, "host.script"), script);
             session.host = session.Launch("Host.dll", session.hostLines, "0", "host.script");
             session.WaitFor(() => session.HostLines.Any(line => line.StartsWith("listening on")));
-            session.StartProgram(int.Parse(session.HostLines[0].Split(':')[1]), logLevel);
+            session.StartProgram(int.Parse(session.HostLines[0].Split(':')[1]), logLevel, logDir);
             return session;
         }
 
@@ -44,10 +44,10 @@ namespace Tests
             return port;
         }
 
-        public void StartProgram(int port, int logLevel)
+        public void StartProgram(int port, int logLevel, string logDir = LogDir)
         {
             File.WriteAllText(Path.Combine(Dir, "config.ini"),
-                $"[Program]\nlogDir={LogDir} ; not the default\nlogLevel={logLevel}\nperiod=100\n[Insim]\nport={port}\npass=secret\n");
+                $"[Program]\nlogDir={logDir} ; not the default\nlogLevel={logLevel}\nperiod=100\n[Insim]\nport={port}\npass=secret\n");
             Program = Launch("LFS_Layout_Streamer.dll", new List<string>());
         }
 

@@ -20,6 +20,16 @@ namespace Tests
         }
 
         [Fact]
+        public void GoesOnWhenTheLogFileCannotBeWritten()
+        {
+            // The log folder would stand under a file, so every write to the log file fails.
+            using (Session session = Session.Start("", logDir: "config.ini/logs"))
+            {
+                session.WaitFor(() => session.HostLines.Contains("< TINY SubT=Rst ReqI=255"));
+            }
+        }
+
+        [Fact]
         public void LogsFatalAndEndsWhenNothingListens()
         {
             using (Session session = new Session())

@@ -60,6 +60,16 @@ namespace Tests
             }
         }
 
+        [Fact]
+        public void RotatingByTheNoTurnAngleLeavesObjectsAsTheyAre()
+        {
+            var objects = new List<InSimDotNet.Packets.ObjectInfo> { new InSimDotNet.Packets.ObjectInfo { X = 320, Y = 160, Heading = 64 } };
+
+            LFS_Layout_Streamer.LYT.Rotate(objects, 128);
+
+            Assert.Equal((320, 160, 64), (objects[0].X, objects[0].Y, objects[0].Heading));
+        }
+
         private static HashSet<(int, int)> Set((short X, short Y)[] objects)
         {
             return objects.Select(o => ((int)o.X, (int)o.Y)).ToHashSet();
