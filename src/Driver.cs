@@ -230,7 +230,7 @@ namespace LFS_Layout_Streamer
 
         public void CheckBattleProtection()
         {
-            if (Insim.ProxymityProtection)
+            if (Insim.ProximityProtection)
             {
             }
         }

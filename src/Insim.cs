@@ -80,7 +80,7 @@ namespace LFS_Layout_Streamer
                 InSimFlags.ISF_MSO_COLS
         };
 
-        public static bool ProxymityProtection = true;
+        public static bool ProximityProtection = true;
 
         /// <summary>
         /// Config values must be applied before insim.Initialize, which opens the link using these
