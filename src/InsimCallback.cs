@@ -4,15 +4,6 @@ using InSimDotNet.Packets;
 using InSimDotNet.Helpers;
 using static LFS_Layout_Streamer.LFSLayout;
 
-using InSimTinyType = InSimDotNet.Packets.TinyType;
-using InSimTinyPacket = InSimDotNet.Packets.IS_TINY;
-using InSimHostType = InSimDotNet.Packets.HostType;
-using InSimBFNType = InSimDotNet.Packets.ButtonFunction;
-using InsimMCIPacket = InSimDotNet.Packets.IS_MCI;
-using InSimLayoutPacket = InSimDotNet.Packets.IS_AXM;
-using InSimLayoutActionFlag = InSimDotNet.Packets.ActionFlags;
-using InSimLayoutPMOActionFlags = InSimDotNet.Packets.PMOFlags;
-
 namespace LFS_Layout_Streamer
 {
     internal class InsimCallback
@@ -25,7 +16,7 @@ namespace LFS_Layout_Streamer
 
         public static void HostJoined(InSim insim, IS_ISM ism)
         {
-            string hostType = ism.Host == InSimHostType.Host ? "Host" : "Guest";
+            string hostType = ism.Host == HostType.Host ? "Host" : "Guest";
             Logger.LogDebug($"{hostType} ({ism.HName}) has joined.");
         }
 
@@ -159,17 +150,17 @@ namespace LFS_Layout_Streamer
             }
         }
 
-        public static void TinyPacket(InSim insim, InSimTinyPacket tiny)
+        public static void TinyPacket(InSim insim, IS_TINY tiny)
         {
             Logger.LogTrace($"Received IS_TINY: subT={tiny.SubT} reqI={tiny.ReqI}");
-            if (tiny.SubT == InSimTinyType.TINY_REPLY)
+            if (tiny.SubT == TinyType.TINY_REPLY)
             {
                 // A TINY_REPLY is treated as the answer to a ping, whatever ReqI it carries.
                 Insim.RefreshPing();
             }
         }
 
-        public static void MultiCarInfo(InSim insim, InsimMCIPacket mci)
+        public static void MultiCarInfo(InSim insim, IS_MCI mci)
         {
             foreach (CompCar car in mci.Info)
             {
@@ -181,16 +172,16 @@ namespace LFS_Layout_Streamer
             }
         }
 
-        public static void AutoXLayout(InSim insim, InSimLayoutPacket axm)
+        public static void AutoXLayout(InSim insim, IS_AXM axm)
         {
             Logger.LogDebug($"Received AXM packet {axm.PMOAction} - f: {axm.PMOFlags} o: {axm.NumO}");
             // A PMO_CLEAR_ALL packet ends initialisation, so layout setup waits for this reply.
-            if (axm.PMOAction == InSimLayoutActionFlag.PMO_CLEAR_ALL)
+            if (axm.PMOAction == ActionFlags.PMO_CLEAR_ALL)
             {
                 Insim.FinishInit();
             }
 
-            if (axm.PMOAction == InSimLayoutActionFlag.PMO_POSITION)
+            if (axm.PMOAction == ActionFlags.PMO_POSITION)
             {
                 // Info[0] is read before NumO is checked, so a packet with no objects would fail
                 // here.
@@ -229,7 +220,7 @@ namespace LFS_Layout_Streamer
 
         public static void ButtonFnc(InSim insim, IS_BFN bfn)
         {
-            if (bfn.SubT == InSimBFNType.BFN_REQUEST)
+            if (bfn.SubT == ButtonFunction.BFN_REQUEST)
             {
                 Logger.LogDebug($"User UCID {bfn.UCID} sends button request");
             }
@@ -241,26 +232,25 @@ namespace LFS_Layout_Streamer
             Logger.LogDebug("Track name: " + rst.Track);
         }
 
-        public static void InsimCheckpoint(InSim insim, InSimDotNet.Packets.IS_UCO uco)
+        public static void InsimCheckpoint(InSim insim, IS_UCO uco)
         {
             Logger.LogTrace($"{Driver.GetName(uco.PLID)} {uco.UCOAction} {uco.Time} id={uco.Info.Index} [{uco.C.X / 16.0}, {uco.C.Y / 16.0}, {uco.C.Zbyte / 4.0}]");
         }
 
-        public static void CarContact(InSim insim, InSimDotNet.Packets.IS_CON con)
+        public static void CarContact(InSim insim, IS_CON con)
         {
             // SpClose is in 0.1 m/s units, so 55 logs as 5.5 m/s.
             Logger.LogDebug($"Car contact: {con.SpClose / 10.0} m/s {Driver.GetName(con.A.PLID)} / {Driver.GetName(con.B.PLID)}");
         }
 
-        public static void ObjectHit(InSim insim, InSimDotNet.Packets.IS_OBH obh)
+        public static void ObjectHit(InSim insim, IS_OBH obh)
         {
-            byte driver_id = obh.PLID;
             // Only the low 12 bits of SpClose hold the speed; scaling by 0.36 turns it into km/h,
             // so 100 logs as 36 km/h.
-            Logger.LogDebug($"{Driver.GetName(driver_id)} Object hit: {obh.Index} impact: {(obh.SpClose & 0b00001111_11111111)*0.36} km/h carspeed: {obh.C.Speed*3.6} km/h");
+            Logger.LogDebug($"{Driver.GetName(obh.PLID)} Object hit: {obh.Index} impact: {(obh.SpClose & 0b00001111_11111111)*0.36} km/h carspeed: {obh.C.Speed*3.6} km/h");
         }
 
-        public static void ProcessMessage(InSim insim, InSimDotNet.Packets.IS_MSO mso)
+        public static void ProcessMessage(InSim insim, IS_MSO mso)
         {
             Logger.LogDebug("Received message from " + Driver.GetName(mso.PLID) + ": " + mso.Msg);
         }
