@@ -1,3 +1,4 @@
+using InSimDotNet.Helpers;
 using InSimDotNet.Packets;
 using System;
 using System.Collections.Generic;
@@ -109,7 +110,7 @@ namespace LFS_Layout_Streamer
         public static double GetDistance(Driver a, Driver b)
         {
             if (a == b) return double.PositiveInfinity;
-            return InSimDotNet.Helpers.MathHelper.LengthToMeters(InSimDotNet.Helpers.MathHelper.Distance(a.X, a.Y, a.Z, b.X, b.Y, b.Z));
+            return MathHelper.LengthToMeters(MathHelper.Distance(a.X, a.Y, a.Z, b.X, b.Y, b.Z));
         }
         /// <summary>
         /// Excludes the driver itself and returns at most n, fewer if fewer are in the race.
@@ -148,7 +149,7 @@ namespace LFS_Layout_Streamer
                 foreach (Driver otherDriver in drivers)
                 {
                     if (otherDriver.PLID == PLID || otherDriver.carStatus == null) continue;
-                    double distance = InSimDotNet.Helpers.MathHelper.LengthToMeters(InSimDotNet.Helpers.MathHelper.Distance(foundDriver2.X, foundDriver2.Y, foundDriver2.Z, otherDriver.X, otherDriver.Y, otherDriver.Z));
+                    double distance = MathHelper.LengthToMeters(MathHelper.Distance(foundDriver2.X, foundDriver2.Y, foundDriver2.Z, otherDriver.X, otherDriver.Y, otherDriver.Z));
                     if (distance < maxDistance)
                     {
                         Logger.LogDebug(string.Format("{0} is {1} m away", otherDriver.PName, distance));

@@ -1,3 +1,4 @@
+using InSimDotNet.Helpers;
 using InSimDotNet.Packets;
 using System;
 using System.Collections.Generic;
@@ -153,8 +154,8 @@ namespace LFS_Layout_Streamer
             
             // The marker pole is deleted once its position is stored, so it is never left in the
             // layout.
-            InSimDotNet.Packets.IS_AXM packet = new InSimDotNet.Packets.IS_AXM(new List<InSimDotNet.Packets.ObjectInfo>() { pole });
-            packet.PMOAction = InSimDotNet.Packets.ActionFlags.PMO_DEL_OBJECTS;
+            IS_AXM packet = new IS_AXM(new List<ObjectInfo>() { pole });
+            packet.PMOAction = ActionFlags.PMO_DEL_OBJECTS;
             Insim.Send(packet);
         }
 
@@ -187,7 +188,7 @@ namespace LFS_Layout_Streamer
             objects.Clear();
         }
 
-        public static void SetLastObject(InSimDotNet.Packets.ObjectInfo obj)
+        public static void SetLastObject(ObjectInfo obj)
         {
             lastObj = obj;
         }
@@ -196,12 +197,12 @@ namespace LFS_Layout_Streamer
         {
             // Each edit deletes the last object and re-adds it changed; PMO_MOVE_MODIFY marks the
             // pair as one move.
-            InSimDotNet.Packets.IS_AXM packet = new InSimDotNet.Packets.IS_AXM(new List<InSimDotNet.Packets.ObjectInfo>() { lastObj });
-            packet.PMOAction = InSimDotNet.Packets.ActionFlags.PMO_DEL_OBJECTS;
-            packet.PMOFlags = InSimDotNet.Packets.PMOFlags.PMO_MOVE_MODIFY;
+            IS_AXM packet = new IS_AXM(new List<ObjectInfo>() { lastObj });
+            packet.PMOAction = ActionFlags.PMO_DEL_OBJECTS;
+            packet.PMOFlags = PMOFlags.PMO_MOVE_MODIFY;
             Insim.Send(packet);
 
-            packet.PMOAction = InSimDotNet.Packets.ActionFlags.PMO_ADD_OBJECTS;
+            packet.PMOAction = ActionFlags.PMO_ADD_OBJECTS;
             packet.Info[0].Index = blockIndex;
             Insim.Send(packet);
         }
@@ -209,17 +210,17 @@ namespace LFS_Layout_Streamer
         public static void MoveAlongAxis(double angle)
         {
             const double MULTIPLIER = 1.0;
-            InSimDotNet.Packets.IS_AXM packet = new InSimDotNet.Packets.IS_AXM(new List<InSimDotNet.Packets.ObjectInfo>() { lastObj });
-            packet.PMOAction = InSimDotNet.Packets.ActionFlags.PMO_DEL_OBJECTS;
-            packet.PMOFlags = InSimDotNet.Packets.PMOFlags.PMO_MOVE_MODIFY;
+            IS_AXM packet = new IS_AXM(new List<ObjectInfo>() { lastObj });
+            packet.PMOAction = ActionFlags.PMO_DEL_OBJECTS;
+            packet.PMOFlags = PMOFlags.PMO_MOVE_MODIFY;
             Insim.Send(packet);
 
             // Converts byte heading to degrees where 128 is 0 degrees; for example 192 gives 90.
             double heading = 360 * packet.Info[0].Heading / 256.0 - 180.0;
             Logger.LogDebug($"Moving object along axis: {heading:F2} + {angle} °");
-            double heading_angle = InSimDotNet.Helpers.MathHelper.DegreesToRadians(heading + angle);
+            double heading_angle = MathHelper.DegreesToRadians(heading + angle);
 
-            packet.PMOAction = InSimDotNet.Packets.ActionFlags.PMO_ADD_OBJECTS;
+            packet.PMOAction = ActionFlags.PMO_ADD_OBJECTS;
             // Each call moves the object by one unit (1/16 m) along heading plus angle.
             packet.Info[0].X = (Int16)Math.Round(packet.Info[0].X + (MULTIPLIER) * Math.Cos(heading_angle));
             packet.Info[0].Y = (Int16)Math.Round(packet.Info[0].Y + (MULTIPLIER) * Math.Sin(heading_angle));
@@ -228,12 +229,12 @@ namespace LFS_Layout_Streamer
 
         public static void Rotate90()
         {
-            InSimDotNet.Packets.IS_AXM packet = new InSimDotNet.Packets.IS_AXM(new List<InSimDotNet.Packets.ObjectInfo>() { lastObj });
-            packet.PMOAction = InSimDotNet.Packets.ActionFlags.PMO_DEL_OBJECTS;
+            IS_AXM packet = new IS_AXM(new List<ObjectInfo>() { lastObj });
+            packet.PMOAction = ActionFlags.PMO_DEL_OBJECTS;
             packet.PMOFlags = 0;
             Insim.Send(packet);
 
-            packet.PMOAction = InSimDotNet.Packets.ActionFlags.PMO_ADD_OBJECTS;
+            packet.PMOAction = ActionFlags.PMO_ADD_OBJECTS;
             // 128 >> 1 is 64, a quarter turn of 256; byte addition wraps past 255.
             packet.Info[0].Heading += 128 >> 1;
             Insim.Send(packet);
@@ -241,17 +242,17 @@ namespace LFS_Layout_Streamer
 
         public static void Rotate180()
         {
-            InSimDotNet.Packets.IS_AXM packet = new InSimDotNet.Packets.IS_AXM(new List<InSimDotNet.Packets.ObjectInfo>() { lastObj });
-            packet.PMOAction = InSimDotNet.Packets.ActionFlags.PMO_DEL_OBJECTS;
+            IS_AXM packet = new IS_AXM(new List<ObjectInfo>() { lastObj });
+            packet.PMOAction = ActionFlags.PMO_DEL_OBJECTS;
             packet.PMOFlags = 0;
             Insim.Send(packet);
 
-            packet.PMOAction = InSimDotNet.Packets.ActionFlags.PMO_ADD_OBJECTS;
+            packet.PMOAction = ActionFlags.PMO_ADD_OBJECTS;
             packet.Info[0].Heading += 128;
             Insim.Send(packet);
         }
 
-        public static void AddObject(InSimDotNet.Packets.ObjectInfo obj)
+        public static void AddObject(ObjectInfo obj)
         {
             // Object indices 136 to 138 are treated as hazard markers and recorded as spawn
             // points.
@@ -263,7 +264,7 @@ namespace LFS_Layout_Streamer
             objects.Add(obj);
         }
 
-        public static void DeleteObject(InSimDotNet.Packets.ObjectInfo obj)
+        public static void DeleteObject(ObjectInfo obj)
         {
             objects.Remove(obj);
         }
@@ -273,7 +274,7 @@ namespace LFS_Layout_Streamer
             return objects.Count();
         }
 
-        public static List<InSimDotNet.Packets.ObjectInfo> GetObjects()
+        public static List<ObjectInfo> GetObjects()
         {
             return objects.ToList();
         }

@@ -149,9 +149,9 @@ namespace LFS_Layout_Streamer
                     temp = count;
                 }
                 // Deletes are sent in batches of up to 30 objects per packet.
-                Insim.Send(new InSimDotNet.Packets.IS_AXM(tmp.GetRange(offset * max, temp))
+                Insim.Send(new IS_AXM(tmp.GetRange(offset * max, temp))
                 {
-                    PMOAction = InSimDotNet.Packets.ActionFlags.PMO_DEL_OBJECTS,
+                    PMOAction = ActionFlags.PMO_DEL_OBJECTS,
                     PMOFlags = 0,
                 });
 
@@ -186,8 +186,8 @@ namespace LFS_Layout_Streamer
                 }
                 // Adds are sent in batches of up to 10 objects; the spawned list is kept so
                 // Despawn can remove exactly these.
-                Insim.Send(new InSimDotNet.Packets.IS_AXM(tmp.GetRange(offset*max, temp)) {
-                    PMOAction = InSimDotNet.Packets.ActionFlags.PMO_ADD_OBJECTS,
+                Insim.Send(new IS_AXM(tmp.GetRange(offset*max, temp)) {
+                    PMOAction = ActionFlags.PMO_ADD_OBJECTS,
                     PMOFlags = 0,
                 });
 
