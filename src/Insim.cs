@@ -249,11 +249,11 @@ namespace LFS_Layout_Streamer
 
             insim.Send(new IS_JRR()
             {
-                ReqI = (byte)0,
+                ReqI = 0,
                 JRRAction = repair ? JrrAction.JRR_RESET : JrrAction.JRR_RESET_NO_REPAIR,
                 PLID = Driver.GetPLID(ucid),
                 UCID = ucid,
-                StartPos = { X = x, Y = y, Zbyte = z, Heading = heading, Flags = (byte)0x80, Index = (byte)0 }
+                StartPos = { X = x, Y = y, Zbyte = z, Heading = heading, Flags = 0x80, Index = 0 }
             });
         }
 
@@ -306,7 +306,7 @@ namespace LFS_Layout_Streamer
         }
         static public bool IsInitialized()
         {
-            return (int)state >= (int)State.INITIALIZED;
+            return state >= State.INITIALIZED;
         }
 
         static public void FinishInit()

@@ -272,7 +272,7 @@ namespace LFS_Layout_Streamer
                 if (spawn) objectsSpawned += count;
                 else objectsSpawned -= count;
 
-                Insim.Send((ISendable)packet);
+                Insim.Send(packet);
                 R -= count;
                 j += 1;
             }

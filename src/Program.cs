@@ -23,14 +23,14 @@ namespace LFS_Layout_Streamer
 
         static void Main(string[] args)
         {
-            AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(UnhandledExceptionHandler);
+            AppDomain.CurrentDomain.UnhandledException += UnhandledExceptionHandler;
 
             string currentTime = DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss");
 
             string logDir = config.GetValue("Program", "logDir", "logs");
             // Both values accept any int; a period of zero or less means the loop never sleeps.
-            int logLevel = Convert.ToInt32(config.GetInteger("Program", "logLevel", 3, Int32.MinValue, Int32.MaxValue));
-            framePeriod = Convert.ToInt32(config.GetInteger("Program", "period", 1000, Int32.MinValue, Int32.MaxValue));
+            int logLevel = config.GetInteger("Program", "logLevel", 3, Int32.MinValue, Int32.MaxValue);
+            framePeriod = config.GetInteger("Program", "period", 1000, Int32.MinValue, Int32.MaxValue);
             string layoutStatic = config.GetValue("Layout", "static", "static.lyt");
             string layoutDynamic = config.GetValue("Layout", "dynamic", "dynamic.lyt");
 
