@@ -141,15 +141,15 @@ namespace LFS_Layout_Streamer
             Driver closestDriver = null;
             bool foundDriver = false;
 
-            Driver foundDriver2 = null;
-            if (Get(PLID, out foundDriver2) && foundDriver2.carStatus != null)
+            Driver fromDriver = null;
+            if (Get(PLID, out fromDriver) && fromDriver.carStatus != null)
             {
 
-                Logger.LogDebug("Looking for nearest driver from " + foundDriver2.PName);
+                Logger.LogDebug("Looking for nearest driver from " + fromDriver.PName);
                 foreach (Driver otherDriver in drivers)
                 {
                     if (otherDriver.PLID == PLID || otherDriver.carStatus == null) continue;
-                    double distance = MathHelper.LengthToMeters(MathHelper.Distance(foundDriver2.X, foundDriver2.Y, foundDriver2.Z, otherDriver.X, otherDriver.Y, otherDriver.Z));
+                    double distance = MathHelper.LengthToMeters(MathHelper.Distance(fromDriver.X, fromDriver.Y, fromDriver.Z, otherDriver.X, otherDriver.Y, otherDriver.Z));
                     if (distance < maxDistance)
                     {
                         Logger.LogDebug(string.Format("{0} is {1} m away", otherDriver.PName, distance));

@@ -81,8 +81,8 @@ namespace LFS_Layout_Streamer
             }
             // A failed check closes the file and returns false with the lists part filled; the
             // constructor ignores the result.
-            if (reader.ReadByte() > 0) { reader.Close(); return false; } //R
-            if (reader.ReadByte() > 252) { reader.Close(); return false; } //H
+            if (reader.ReadByte() > 0) { reader.Close(); return false; } // version
+            if (reader.ReadByte() > 252) { reader.Close(); return false; } // revision
             reader.ReadUInt16();
             reader.ReadBytes(2);
             while (reader.BaseStream.Position < reader.BaseStream.Length)
@@ -109,8 +109,8 @@ namespace LFS_Layout_Streamer
                 reader.Close();
                 return false;
             }
-            if (reader.ReadByte() > 0) { reader.Close(); return false; } //R
-            if (reader.ReadByte() > 252) { reader.Close(); return false; } //H
+            if (reader.ReadByte() > 0) { reader.Close(); return false; } // version
+            if (reader.ReadByte() > 252) { reader.Close(); return false; } // revision
             reader.ReadUInt16();
             reader.ReadBytes(2);
             while (reader.BaseStream.Position < reader.BaseStream.Length)
@@ -172,7 +172,7 @@ namespace LFS_Layout_Streamer
 
             if (cars.Count == 0 || objects.Count == 0) return true;
 
-            Dictionary<LFSObject, double> objs = new Dictionary<LFSObject, double>();
+            Dictionary<LFSObject, double> distances = new Dictionary<LFSObject, double>();
 
             foreach (LFSObject obj in objects)
             {
@@ -193,21 +193,21 @@ namespace LFS_Layout_Streamer
                 }
                 // A null car is skipped, so an object with only null cars keeps double.MaxValue
                 // and is never spawned.
-                objs.Add(obj, mindist);
+                distances.Add(obj, mindist);
             }
 
             // Objects are visited nearest first, so both lists come out in order of distance.
-            foreach (KeyValuePair<LFSObject, double> obj in objs.OrderBy(kv => kv.Value))
+            foreach (KeyValuePair<LFSObject, double> entry in distances.OrderBy(kv => kv.Value))
             {
-                LFSObject keypair = obj.Key;
-                bool shouldspawn = obj.Value <= spawnDistance;
-                if (shouldspawn && !keypair.spawned)
+                LFSObject obj = entry.Key;
+                bool shouldspawn = entry.Value <= spawnDistance;
+                if (shouldspawn && !obj.spawned)
                 {
-                    toSpawn.Add(keypair);
+                    toSpawn.Add(obj);
                 }
-                else if (!shouldspawn && keypair.spawned)
+                else if (!shouldspawn && obj.spawned)
                 {
-                    toDelete.Add(keypair);
+                    toDelete.Add(obj);
                 }
             }
 
@@ -249,11 +249,11 @@ namespace LFS_Layout_Streamer
         public void RefreshBlocks(List<LFSObject> list, bool spawn)
         {
             if (list.Count == 0) return;
-            int R = list.Count();  // total number of objects   
+            int remaining = list.Count();
             int j = 0;
-            while (R > 0)
+            while (remaining > 0)
             {
-                int count = R > 60 ? 60 : R;
+                int count = remaining > 60 ? 60 : remaining;
                 List<LFSObject> blocklist = list.GetRange(j * 60, count);
                 List<ObjectInfo> objinfos = new List<ObjectInfo>();
 
@@ -273,7 +273,7 @@ namespace LFS_Layout_Streamer
                 else objectsSpawned -= count;
 
                 Insim.Send(packet);
-                R -= count;
+                remaining -= count;
                 j += 1;
             }
         }

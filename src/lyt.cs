@@ -131,31 +131,31 @@ namespace LFS_Layout_Streamer
 
         public void Despawn()
         {
-            List<ObjectInfo> tmp = Copy(objectsSpawned);
+            List<ObjectInfo> objects = Copy(objectsSpawned);
 
-            int count = tmp.Count();
+            int count = objects.Count();
             int max = 30;
             int offset = 0;
 
             while (count > 0)
             {
-                int temp;
+                int batchSize;
                 if (count > max)
                 {
-                    temp = max;
+                    batchSize = max;
                 }
                 else
                 {
-                    temp = count;
+                    batchSize = count;
                 }
                 // Deletes are sent in batches of up to 30 objects per packet.
-                Insim.Send(new IS_AXM(tmp.GetRange(offset * max, temp))
+                Insim.Send(new IS_AXM(objects.GetRange(offset * max, batchSize))
                 {
                     PMOAction = ActionFlags.PMO_DEL_OBJECTS,
                     PMOFlags = 0,
                 });
 
-                count -= temp;
+                count -= batchSize;
                 offset += 1;
             }
 
@@ -164,38 +164,38 @@ namespace LFS_Layout_Streamer
 
         public void Spawn(Int16 offset_x, Int16 offset_y, byte offset_z, byte angle)
         {
-            List<ObjectInfo> tmp = Copy(objectsOriginal);
+            List<ObjectInfo> objects = Copy(objectsOriginal);
 
-            Rotate(tmp, angle);
-            Move(tmp, offset_x, offset_y, offset_z);
+            Rotate(objects, angle);
+            Move(objects, offset_x, offset_y, offset_z);
 
-            int count = tmp.Count();
+            int count = objects.Count();
             int max = 10;
             int offset = 0;
             
             while (count > 0)
             {
-                int temp;
+                int batchSize;
                 if (count > max)
                 {
-                    temp = max;
+                    batchSize = max;
                 }
                 else
                 {
-                    temp = count;
+                    batchSize = count;
                 }
                 // Adds are sent in batches of up to 10 objects; the spawned list is kept so
                 // Despawn can remove exactly these.
-                Insim.Send(new IS_AXM(tmp.GetRange(offset*max, temp)) {
+                Insim.Send(new IS_AXM(objects.GetRange(offset*max, batchSize)) {
                     PMOAction = ActionFlags.PMO_ADD_OBJECTS,
                     PMOFlags = 0,
                 });
 
-                count -= temp;
+                count -= batchSize;
                 offset += 1;
             }
 
-            objectsSpawned = tmp;
+            objectsSpawned = objects;
         }
     }
 }
